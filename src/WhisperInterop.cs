@@ -100,7 +100,7 @@ public static class WhisperInterop
         [MarshalAs(UnmanagedType.I1)] public bool DtwTokenTimestamps;
         public int DtwAheadsPreset;
         public int DtwNTop;
-        public int DtwAheadsNHeads;
+        public UIntPtr DtwAheadsNHeads;
         public IntPtr DtwAheadsHeads;
         public UIntPtr DtwMemSize;
     }

@@ -27,10 +27,9 @@ public sealed class LlmClient
     private const int MaxAttempts = 2;
     private const int BackoffMs = 700;
 
-    // 显式不走系统代理（UseProxy=false），连接超时 10s
-    private static readonly HttpClient Http = new HttpClient(new SocketsHttpHandler
+    // 显式不走系统代理（UseProxy=false）
+    private static readonly HttpClient Http = new HttpClient(new HttpClientHandler
     {
-        ConnectTimeout = TimeSpan.FromSeconds(10),
         UseProxy = false,
     })
     {

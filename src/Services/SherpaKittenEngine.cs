@@ -131,7 +131,9 @@ internal sealed class Utf8Ptr : IDisposable
     {
         // A null string becomes an empty one. The buffer is freed in Dispose, and a second Dispose
         // does nothing.
-        Ptr = Marshal.StringToCoTaskMemUTF8(s ?? "");
+        byte[] utf8 = System.Text.Encoding.UTF8.GetBytes((s ?? "") + "\0");
+        Ptr = Marshal.AllocCoTaskMem(utf8.Length);
+        Marshal.Copy(utf8, 0, Ptr, utf8.Length);
     }
 
     public void Dispose()

@@ -419,7 +419,6 @@ namespace StoryTalkWin.Services
                         RedirectStandardInput = true,
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
-                        StandardInputEncoding = System.Text.Encoding.UTF8,
                     };
                     p = Process.Start(psi)!;
                     lock (_pipeLock) { _pipeProc = p; }

@@ -198,11 +198,11 @@ public sealed class VoicePack
 
         var total = resp.Content.Headers.ContentLength ?? ExpectedBytes;
         _total = total;
-        await using Stream src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        await using FileStream dst = new(dest, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
+        using Stream src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using FileStream dst = new(dest, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
         var buf = new byte[64 * 1024];
         long got = 0;
-        long lastMs = Environment.TickCount64;
+        long lastMs = Environment.TickCount;
         while (true)
         {
             var n = await src.ReadAsync(buf.AsMemory(0, buf.Length), ct).ConfigureAwait(false);
@@ -211,7 +211,7 @@ public sealed class VoicePack
             got += n;
             _got = got;
             // ~300ms 节拍回调（不每包打一次，撑爆主线程）
-            var now = Environment.TickCount64;
+            var now = Environment.TickCount;
             if (now - lastMs >= 300 || got >= total)
             {
                 lastMs = now;
@@ -234,7 +234,7 @@ public sealed class VoicePack
             TryDeleteDir(StagingDir);
             Directory.CreateDirectory(StagingDir);
 
-            System.IO.Compression.ZipFile.ExtractToDirectory(zip, StagingDir, overwriteFiles: true);
+            System.IO.Compression.ZipFile.ExtractToDirectory(zip, StagingDir);
 
             // 用 manifest.json 的 files 清单逐项按相对路径与期望字节核对。
             // 每一个 manifest 条目都必须真存在且大小一致，缺任何一个都拒装。
