@@ -26,7 +26,7 @@ namespace Microsoft.Web.WebView2.WinForms
             File.Delete(portFile);
             Point at = IsHandleCreated ? PointToScreen(Point.Empty) : Point.Empty;
             var psi = new ProcessStartInfo("/usr/bin/chromium",
-                $"--app=about:blank --user-data-dir=\"{dataDir}\" --remote-debugging-port=0 --remote-allow-origins=* "
+                $"--app=data:text/html, --lang=zh-CN --test-type --disable-features=Translate --user-data-dir=\"{dataDir}\" --remote-debugging-port=0 --remote-allow-origins=* "
                 + "--no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync "
                 + $"--window-position={at.X},{at.Y} --window-size={Math.Max(Width, 100)},{Math.Max(Height, 100)}")
             { UseShellExecute = false, RedirectStandardError = true };

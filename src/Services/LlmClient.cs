@@ -14,6 +14,7 @@ namespace StoryTalkWin.Services;
 public sealed class LlmClient
 {
     private const string Endpoint = "https://api.deepseek.com/chat/completions";
+    private static readonly string EndpointUrl = Environment.GetEnvironmentVariable("STORYTALK_LLM_ENDPOINT") ?? Endpoint;
     private const string ModelId = "deepseek-flash";
     /// <summary>
     /// MaxTokensDialogue caps each dialogue reply, and MaxTokensTest keeps the connection test
@@ -103,7 +104,7 @@ public sealed class LlmClient
 
     // ---------- 调度 ----------
 
-    private void Enqueue(string reqId, Action body)
+    private void Enqueue(string reqId, Func<Task> body)
     {
         var cts = new CancellationTokenSource();
         lock (_lock)
@@ -114,11 +115,11 @@ public sealed class LlmClient
         }
         // Because cts.Token is passed here, a cancel that lands before the task starts keeps the
         // body from running at all.
-        _ = Task.Run(() =>
+        _ = Task.Run(async () =>
         {
             try
             {
-                body();
+                await body();
             }
             finally
             {
@@ -406,7 +407,7 @@ public sealed class LlmClient
 
     private static HttpRequestMessage BuildRequest(string key, Dictionary<string, object?> body)
     {
-        var req = new HttpRequestMessage(HttpMethod.Post, Endpoint);
+        var req = new HttpRequestMessage(HttpMethod.Post, EndpointUrl);
         req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
         return req;
