@@ -1,5 +1,5 @@
 // Stand-in for the product's billing service client: it charges nothing and answers nothing.
-// Each report becomes one line in %LOCALAPPDATA%\StoryTalk\billing_log.txt (beside stt_log.txt).
+// Each report made with a token becomes one line in %LOCALAPPDATA%\StoryTalk\billing_log.txt (beside stt_log.txt).
 namespace StoryTalkWin.Services;
 
 public sealed class BillingClient
@@ -12,6 +12,8 @@ public sealed class BillingClient
 
     public Task ReportAsync(string kind, int seconds, string consumeId, int attempts, int timeoutMs)
     {
+        // Without a token the service would refuse the report, so nothing is recorded.
+        if (!HasToken) return Task.CompletedTask;
         try
         {
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "StoryTalk");

@@ -14,7 +14,7 @@ namespace StoryTalkWin.Services;
 public sealed class LlmClient
 {
     private const string Endpoint = "https://api.deepseek.com/chat/completions";
-    private static readonly string EndpointUrl = Environment.GetEnvironmentVariable("STORYTALK_LLM_ENDPOINT") ?? Endpoint;
+    private static string EndpointUrl => Environment.GetEnvironmentVariable("STORYTALK_LLM_ENDPOINT") ?? Endpoint;
     private const string ModelId = "deepseek-flash";
     /// <summary>
     /// MaxTokensDialogue caps each dialogue reply, and MaxTokensTest keeps the connection test

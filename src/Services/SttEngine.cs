@@ -31,6 +31,7 @@ namespace StoryTalkWin.Services
         private bool _billed;
         private string _reqId = "";
         private string _consumeId = "";
+        private WaveOutEvent _playOut;
 
         public Action OnChanged;
 
@@ -148,10 +149,22 @@ namespace StoryTalkWin.Services
 
         public void PlayLast()
         {
+            StopPlay();
+            float[] pcm = _rec.LastCapture;
+            if (pcm == null || pcm.Length == 0) return;
+            var bytes = new byte[pcm.Length * 4];
+            Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
+            var wo = new WaveOutEvent();
+            wo.Init(new WaveFloatTo16Provider(new RawSourceWaveStream(bytes, 0, bytes.Length, WaveFormat.CreateIeeeFloatWaveFormat(16000, 1))));
+            _playOut = wo;
+            wo.Play();
         }
 
         public void StopPlay()
         {
+            var wo = _playOut;
+            _playOut = null;
+            try { wo?.Stop(); wo?.Dispose(); } catch { }
         }
 
         // -------------------- 出结果 --------------------
@@ -389,6 +402,7 @@ namespace StoryTalkWin.Services
                     StopCapture();
                     double seconds = _samples.Count / (double)SampleRate;
                     _capturedSeconds = seconds;
+                    LastCapture = _samples.ToArray();
                     // 0.3 s is 4800 samples at 16 kHz. Shorter clips still set CapturedSeconds,
                     // but billing skips them because they round to 0.
                     if (seconds < MinRecordSeconds)
@@ -452,6 +466,8 @@ namespace StoryTalkWin.Services
             }
 
             public double LastPeak { get; private set; }
+            /// <summary>上一轮收到的原始录音（16 kHz 单声道），供回放。</summary>
+            public float[] LastCapture { get; private set; }
             public double LastGain { get; private set; }
             public string LastModelPath { get; private set; }
 

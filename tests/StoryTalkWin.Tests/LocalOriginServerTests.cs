@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using Xunit;
 
 namespace StoryTalkWin.Tests;
@@ -27,5 +28,7 @@ public class LocalOriginServerTests : TestEnv
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
         using var other = await http.GetAsync(LocalOriginServer.Origin + "/app.js");
         Assert.Equal(HttpStatusCode.NotFound, other.StatusCode);
+        // The server has no Stop: free port 8443 for the window's own server.
+        ((HttpListener)typeof(LocalOriginServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(server)!).Close();
     }
 }

@@ -20,7 +20,11 @@ public abstract class TestEnv
     protected TestEnv()
     {
         // Each test starts with no prefs, logs or models.
-        if (Directory.Exists(StoryTalkDir)) Directory.Delete(StoryTalkDir, true);
+        WaitFor(() =>
+        {
+            try { if (Directory.Exists(StoryTalkDir)) Directory.Delete(StoryTalkDir, true); return true; }
+            catch { return false; }
+        });
         Environment.SetEnvironmentVariable("STORYTALK_MIC_WAV", null);
         Environment.SetEnvironmentVariable("STORYTALK_SPEAKER_WAV", null);
     }
