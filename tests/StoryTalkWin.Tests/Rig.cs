@@ -51,7 +51,7 @@ public sealed class Rig
     public string[] Wait(string type, int ms = 20000)
     {
         string[]? found = null;
-        Assert.True(TestEnv.WaitFor(() => (found = Emitted().FirstOrDefault(e => e[0] == type)) != null, ms), "no " + type + " event");
+        Assert.True(TestEnv.WaitFor(() => (found = Emitted().FirstOrDefault(e => e[0] == type)) != null, ms), "no " + type + " event in " + string.Join(" ", Emitted().Select(e => string.Join("|", e))));
         return found!;
     }
 }
