@@ -133,6 +133,7 @@ namespace StoryTalkWin.Services
             try { _kitten?.Dispose(); } catch { }
             _kitten = null;
             _voices.Clear();
+            _piperModels.Clear();
             _voices.AddRange(BuildVoices());      // 注：BuildVoices 会优先 kitten
             try { _voicesJson = JsonSerializer.Serialize(_voices); } catch { }
             _voiceName = ResolveVoiceId(_prefs.Raw("voice")) ?? "";

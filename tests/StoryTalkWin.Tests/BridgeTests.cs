@@ -81,6 +81,8 @@ public class BridgeTests : TestEnv
         Assert.Equal("notes", File.ReadAllText(Path.Combine(ModelsDir, "extra", "notes.txt")));
         Assert.False(File.Exists(Path.Combine(ModelsDir, "manifest.json")));
         Assert.True(rig.Stt.IsAvailable);
+        // TTS reloaded its offline voices and kept the Piper voice first.
+        Assert.Equal("小蓝 · 神经女声（推荐）", rig.Tts.CurrentVoiceName);
     }
 
     [Fact]

@@ -26,7 +26,7 @@ public sealed class Rig
         Stt = new SttEngine(Events, Prefs, Billing, a => a());
         Pack = new VoicePack(Prefs, (st, got, total, err) => Bridge!.VoicePackChanged(VoicePack.NameOf(st), got, total, err), a => a());
         Bridge = new WinBridge(Prefs, Events, Tts, Llm, Stt, Pack, mockKey);
-        Bridge.OnVoicePackReady = () => { PackReady = true; Stt.Prepare(); Tts.ReloadOffline(); };
+        Bridge.OnVoicePackReady = () => { Stt.Prepare(); Tts.ReloadOffline(); PackReady = true; };
     }
 
     public void Send(string cmd, object? args = null) =>
