@@ -24,9 +24,12 @@ namespace Microsoft.Web.WebView2.WinForms
             Directory.CreateDirectory(dataDir);
             string portFile = Path.Combine(dataDir, "DevToolsActivePort");
             File.Delete(portFile);
+            // A page in Chinese would otherwise get chromium's offer to translate it.
+            string prefs = Path.Combine(dataDir, "Default", "Preferences");
+            if (!File.Exists(prefs)) { Directory.CreateDirectory(Path.GetDirectoryName(prefs)!); File.WriteAllText(prefs, "{\"translate\":{\"enabled\":false}}"); }
             Point at = IsHandleCreated ? PointToScreen(Point.Empty) : Point.Empty;
             var psi = new ProcessStartInfo("/usr/bin/chromium",
-                $"--app=data:text/html, --lang=zh-CN --test-type --disable-features=Translate --user-data-dir=\"{dataDir}\" --remote-debugging-port=0 --remote-allow-origins=* "
+                $"--app=data:text/html, --test-type --user-data-dir=\"{dataDir}\" --remote-debugging-port=0 --remote-allow-origins=* "
                 + "--no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync "
                 + $"--window-position={at.X},{at.Y} --window-size={Math.Max(Width, 100)},{Math.Max(Height, 100)}")
             { UseShellExecute = false, RedirectStandardError = true };
