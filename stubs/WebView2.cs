@@ -113,10 +113,7 @@ namespace Microsoft.Web.WebView2.Core
         public bool Handled { get; set; }
     }
 
-    public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
-    {
-        public bool IsSuccess => true;
-    }
+    public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs { }
 
     public sealed class CoreWebView2
     {
