@@ -14,6 +14,7 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         private Process? _browser;
+        private string? _closeUrl;
 
         public CoreWebView2? CoreWebView2 { get; private set; }
 
@@ -23,6 +24,31 @@ namespace Microsoft.Web.WebView2.WinForms
             string dataDir = environment?.UserDataFolder ?? Path.Combine(Path.GetTempPath(), "StoryTalkWin.WebView2");
             Directory.CreateDirectory(dataDir);
             string portFile = Path.Combine(dataDir, "DevToolsActivePort");
+            string pageWs = await JoinRunningBrowser(portFile) ?? await LaunchBrowser(dataDir, portFile);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => EndBrowser();
+            var core = new CoreWebView2(this);
+            await core.ConnectAsync(new Uri(pageWs));
+            CoreWebView2 = core;
+        }
+
+        // WebView2 lets controls that name the same user data folder share one browser process, and so
+        // does this stand-in: while the folder's chromium answers, this control gets a page of its own there.
+        private async Task<string?> JoinRunningBrowser(string portFile)
+        {
+            try
+            {
+                string origin = "http://127.0.0.1:" + File.ReadAllLines(portFile)[0];
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                var r = (await http.PutAsync(origin + "/json/new?data:text/html,", null)).EnsureSuccessStatusCode();
+                using var t = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
+                _closeUrl = origin + "/json/close/" + t.RootElement.GetProperty("id").GetString();
+                return t.RootElement.GetProperty("webSocketDebuggerUrl").GetString();
+            }
+            catch { return null; }
+        }
+
+        private async Task<string> LaunchBrowser(string dataDir, string portFile)
+        {
             File.Delete(portFile);
             // A page in Chinese would otherwise get chromium's offer to translate it.
             string prefs = Path.Combine(dataDir, "Default", "Preferences");
@@ -36,7 +62,6 @@ namespace Microsoft.Web.WebView2.WinForms
             _browser = Process.Start(psi)!;
             _browser.ErrorDataReceived += (_, _) => { };
             _browser.BeginErrorReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => EndBrowser();
 
             var deadline = DateTime.UtcNow.AddSeconds(30);
             string[] port;
@@ -59,9 +84,7 @@ namespace Microsoft.Web.WebView2.WinForms
                     if (pageWs == null) await Task.Delay(100);
                 }
             }
-            var core = new CoreWebView2(this);
-            await core.ConnectAsync(new Uri(pageWs));
-            CoreWebView2 = core;
+            return pageWs;
         }
 
         internal void Raise(Action a)
@@ -77,6 +100,8 @@ namespace Microsoft.Web.WebView2.WinForms
         private void EndBrowser()
         {
             try { if (_browser != null && !_browser.HasExited) _browser.Kill(); } catch { }
+            string? closeUrl = Interlocked.Exchange(ref _closeUrl, null);
+            if (closeUrl != null) try { using var http = new HttpClient(); Task.Run(() => http.GetAsync(closeUrl)).Wait(3000); } catch { }
         }
 
         protected override void Dispose(bool disposing)
