@@ -430,8 +430,8 @@ namespace StoryTalkWin.Services
                     p.BeginErrorReadLine();
                     // Line breaks are flattened so the text goes in as one line. Closing stdin
                     // ends the input, which lets piper finish and exit; the wait loop needs that
-                    // exit.
-                    try { p.StandardInput.Write(text.Replace('\r', ' ').Replace('\n', ' ')); p.StandardInput.Close(); }
+                    // exit. Piper reads UTF-8, whatever the console's code page.
+                    try { byte[] utf8 = System.Text.Encoding.UTF8.GetBytes(text.Replace('\r', ' ').Replace('\n', ' ')); p.StandardInput.BaseStream.Write(utf8, 0, utf8.Length); p.StandardInput.Close(); }
                     catch { }
 
                     // The output format has to match the model's own sample rate, or playback runs
