@@ -31,13 +31,14 @@ public sealed class EventsBus
         // from becoming a page script error.
         string js = "try{window.__ST_emit(" + Js.Q(type) + "," + Js.Q(a) + "," + Js.Q(b) + "," + Js.Q(c) + ")}catch(e){}";
         bool ready;
-        lock (_lock) ready = _pageReady;
-        if (!ready)
+        lock (_lock)
         {
+            ready = _pageReady;
             // Queued scripts keep their emit order, and MarkPageReady sends them in that order.
-            lock (_lock) _pending.Add(js);
-            return;
+            // Checked and queued under one lock, so a drain cannot run in between.
+            if (!ready) _pending.Add(js);
         }
+        if (!ready) return;
         Push(js);
     }
 

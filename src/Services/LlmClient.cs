@@ -123,7 +123,8 @@ public sealed class LlmClient
             }
             finally
             {
-                lock (_lock) _tasks.Remove(reqId);
+                // A newer request under the same reqId keeps its own token source.
+                lock (_lock) { if (_tasks.TryGetValue(reqId, out var cur) && cur == cts) _tasks.Remove(reqId); }
                 cts.Dispose();
             }
         }, cts.Token);

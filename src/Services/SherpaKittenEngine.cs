@@ -12,6 +12,7 @@ internal sealed class SherpaKittenEngine : IDisposable
     public delegate bool ChunkHandler(float[] samples);
 
     private IntPtr _tts;
+    private readonly object _useLock = new object();
 
     public int SampleRate { get; private set; }
     public int NumSpeakers { get; private set; }  // 模型音色数（供校验）
@@ -97,12 +98,17 @@ internal sealed class SherpaKittenEngine : IDisposable
                 return onChunk(samples) ? 1 : 0;  // 非 0 = 继续，0 = 停止
             };
 
-            // A null text is sent as an empty string.
-            var audio = SherpaOnnx.SherpaOnnxOfflineTtsGenerateWithConfig(
-                _tts, text ?? "", ref g, cb, IntPtr.Zero);
-            // The returned audio is freed unused, since its samples already went out through the
-            // callback.
-            if (audio != IntPtr.Zero) SherpaOnnx.SherpaOnnxDestroyOfflineTtsGeneratedAudio(audio);
+            // The lock keeps Dispose from freeing the engine while it generates.
+            lock (_useLock)
+            {
+                if (_tts == IntPtr.Zero) throw new ObjectDisposedException(nameof(SherpaKittenEngine));
+                // A null text is sent as an empty string.
+                var audio = SherpaOnnx.SherpaOnnxOfflineTtsGenerateWithConfig(
+                    _tts, text ?? "", ref g, cb, IntPtr.Zero);
+                // The returned audio is freed unused, since its samples already went out through the
+                // callback.
+                if (audio != IntPtr.Zero) SherpaOnnx.SherpaOnnxDestroyOfflineTtsGeneratedAudio(audio);
+            }
         }
         finally
         {
@@ -115,10 +121,14 @@ internal sealed class SherpaKittenEngine : IDisposable
 
     public void Dispose()
     {
-        // The field is cleared first, so a second Dispose does nothing.
-        var tts = _tts;
-        _tts = IntPtr.Zero;
-        if (tts != IntPtr.Zero) SherpaOnnx.SherpaOnnxDestroyOfflineTts(tts);
+        // The field is cleared first, so a second Dispose does nothing. A running Generate
+        // finishes first.
+        lock (_useLock)
+        {
+            var tts = _tts;
+            _tts = IntPtr.Zero;
+            if (tts != IntPtr.Zero) SherpaOnnx.SherpaOnnxDestroyOfflineTts(tts);
+        }
     }
 }
 

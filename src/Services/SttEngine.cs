@@ -399,6 +399,9 @@ namespace StoryTalkWin.Services
                 // after the length is measured and the buffer copied.
                 lock (_samplesLock)
                 {
+                    // Capture already stopped (the 30 s cap, then the release): this round is
+                    // being decoded.
+                    if (_waveIn == null) return;
                     StopCapture();
                     double seconds = _samples.Count / (double)SampleRate;
                     _capturedSeconds = seconds;
@@ -570,8 +573,8 @@ namespace StoryTalkWin.Services
 
             private unsafe void Transcribe(float[] pcm, int myRound)
             {
-                // Stale rounds end here without calling OnFinal or OnError, so a cancelled or
-                // restarted press never reports a late result.
+                // Stale rounds end here, and again after the load and the decode, without calling
+                // OnFinal or OnError, so a cancelled or restarted press never reports a late result.
                 if (Volatile.Read(ref _round) != myRound) return;
                 if (pcm.Length == 0) return;
 
@@ -584,6 +587,7 @@ namespace StoryTalkWin.Services
                 }
 
                 var ctx = EnsureContext(modelPath);
+                if (Volatile.Read(ref _round) != myRound) return;
                 if (ctx == IntPtr.Zero)
                 {
                     OnError?.Invoke("NO_ENGINE_RESPONSE", "语音模型加载失败（文件损坏或版本不符）");
@@ -640,6 +644,7 @@ namespace StoryTalkWin.Services
                     Marshal.FreeHGlobal(langPtr);
                     if (vadModelPtr != IntPtr.Zero) Marshal.FreeHGlobal(vadModelPtr);
                 }
+                if (Volatile.Read(ref _round) != myRound) return;
 
                 if (rc != 0)
                 {
@@ -656,7 +661,9 @@ namespace StoryTalkWin.Services
                     {
                         // Segment texts are joined without a separator; only the whole result is
                         // trimmed.
-                        sb.Append(Marshal.PtrToStringAnsi(textPtr));
+                        // whisper.cpp's text is UTF-8, whatever the ANSI code page.
+                        byte* s = (byte*)textPtr; int n = 0; while (s[n] != 0) n++;
+                        sb.Append(Encoding.UTF8.GetString(s, n));
                     }
                 }
 

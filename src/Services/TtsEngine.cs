@@ -80,9 +80,9 @@ namespace StoryTalkWin.Services
             // If serialization fails, the previous JSON ("[]" at first) is kept.
             try { _voicesJson = JsonSerializer.Serialize(_voices); } catch { }
             // An unparsable or non-positive stored rate or pitch becomes 1.0.
-            _rate = float.TryParse(prefs.Get("rate", "1.0"), out float r) ? r : 1.0f;
+            _rate = float.TryParse(prefs.Get("rate", "1.0"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float r) ? r : 1.0f;
             if (_rate <= 0) _rate = 1f;
-            _pitch = float.TryParse(prefs.Get("pitch", "1.0"), out float p) ? p : 1.0f;
+            _pitch = float.TryParse(prefs.Get("pitch", "1.0"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float p) ? p : 1.0f;
             if (_pitch <= 0) _pitch = 1f;
             _voiceName = ResolveVoiceId(prefs.Raw("voice")) ?? "";
             _synth.SpeakStarted += (_, _) =>
@@ -94,9 +94,9 @@ namespace StoryTalkWin.Services
             };
             _synth.SpeakCompleted += (_, e) =>
             {
-                // A cancelled utterance is closed in the meter and reported as stopped. The flag
-                // is cleared for the next Speak.
-                if (e.Cancelled) { _meter.OnDone(); _events.Emit("tts_done", "stopped"); _stopRequested = false; }
+                // A cancelled utterance is closed in the meter. Stop has already reported it, and a
+                // newer Speak reports its own end. The flag is cleared for the next Speak.
+                if (e.Cancelled) { _meter.OnDone(); _stopRequested = false; }
                 else { _meter.OnDone(); _events.Emit("tts_done", "win"); }
             };
             _ready = true;
@@ -302,10 +302,10 @@ namespace StoryTalkWin.Services
             if (_voiceName.StartsWith(KittenPrefix))
                 int.TryParse(_voiceName.Substring(KittenPrefix.Length), out kittenSid);
 
-            // Kitten takes any voice name, including a Windows voice name, whenever Piper is
+            // Kitten takes any voice name that is not an installed Windows voice whenever Piper is
             // unavailable. A kitten voice chosen before the background load finishes falls through
             // to SAPI.
-            if (KittenReady && (kittenSid >= 0 || !PiperAvailable))
+            if (KittenReady && (kittenSid >= 0 || (!PiperAvailable && SelectVoice() == null)))
             {
                 // 未选或选了未知 sid 时用默认音色（列表首位）。
                 int sid = kittenSid >= 0 ? kittenSid : KittenVoices[0].Sid;

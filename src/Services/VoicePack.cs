@@ -130,7 +130,7 @@ public sealed class VoicePack
             return;
         }
 
-        var needBytes = ExpectedBytes + (ExpectedBytes / 3); // zip + 解包余量
+        var needBytes = ExpectedBytes * 3; // zip + 解包到 staging + 拷进 models
         try
         {
             var drv = new DriveInfo(Path.GetPathRoot(DataDir) ?? "C:\\");
@@ -228,7 +228,7 @@ public sealed class VoicePack
     /// <summary>解包进 models-staging → 按 manifest 核对文件大小 → 逐文件 copy 合并进 models。</summary>
     private async Task InstallAsync(string zip)
     {
-        _toUi(() => _onUpdate(PackState.Installing, _got, _total, ""));
+        Set(PackState.Installing, _got, _total, "");
         await Task.Run(() =>
         {
             TryDeleteDir(StagingDir);

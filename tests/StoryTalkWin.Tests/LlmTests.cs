@@ -122,5 +122,20 @@ public class LlmTests : TestEnv, IDisposable
         Assert.Equal("c1", abort[1]);
         Thread.Sleep(1500);
         Assert.Empty(rig.All("llm_done"));
+
+        // A server that never answers: the abort cancels the pending send.
+        _api.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+        listener.Start();
+        var asked = listener.GetContextAsync();
+        try
+        {
+            rig.Llm.ChatOnce("c2", "[{\"role\":\"user\",\"content\":\"hi\"}]");
+            Assert.True(asked.Wait(5000));
+            rig.Llm.Abort("c2");
+            Assert.True(WaitFor(() => rig.All("llm_abort").Any(e => e[1] == "c2"), 3000));
+        }
+        finally { listener.Close(); }
     }
 }

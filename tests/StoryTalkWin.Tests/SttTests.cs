@@ -32,6 +32,8 @@ public class SttTests : TestEnv
         rig.Send("stt.start", new { reqId = "r1" });
         Assert.Equal(new[] { "stt_ready", "r1", "", "" }, rig.Wait("stt_ready"));
         Thread.Sleep(1200);
+        // The 30 s cap's Stop, then the key's release while the clip is decoded.
+        rig.Send("stt.stop");
         rig.Send("stt.stop");
         Assert.Equal(new[] { "stt_error", "r1", "NO_ENGINE_RESPONSE", "语音模型加载失败（文件损坏或版本不符）" }, rig.Wait("stt_error"));
         Assert.Contains("error code=NO_ENGINE_RESPONSE msg=语音模型加载失败", File.ReadAllText(Path.Combine(StoryTalkDir, "stt_log.txt")));

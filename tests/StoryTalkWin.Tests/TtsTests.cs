@@ -105,5 +105,19 @@ public class TtsTests : TestEnv
         rig.Tts.Speak("One two three four five six seven eight.");
         Assert.True(WaitFor(() => rig.All("tts_done").Count == 2, 30000));
         Assert.True(SpokenSeconds() > 3 * fast);
+
+        // The saved rate is read back the same under a locale with a decimal comma.
+        File.Delete(Speaker);
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            rig.Send("tts.rate", new { value = 0.5 });
+            var again = new TtsEngine(rig.Events, rig.Prefs, rig.Billing);
+            again.Speak("One two three four five six seven eight.");
+            Assert.True(WaitFor(() => rig.All("tts_done").Count == 3, 30000));
+            Assert.True(SpokenSeconds() > 3 * fast);
+        }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
     }
 }
