@@ -106,7 +106,7 @@ public class TtsTests : TestEnv
         Assert.True(WaitFor(() => rig.All("tts_done").Count == 2, 30000));
         Assert.True(SpokenSeconds() > 3 * fast);
 
-        // The saved rate is read back the same under a locale with a decimal comma.
+        // Saved and read back under a locale with a decimal comma, the rate stays the same.
         File.Delete(Speaker);
         var culture = Thread.CurrentThread.CurrentCulture;
         Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
