@@ -43,7 +43,7 @@ namespace StoryTalkWin.Services
             _marshalToUi = marshalToUi;
 
             _rec = new WhisperRecognizer { PrefModelName = prefs.Get("whisper_model", "") };
-            _maxHoldTimer = new System.Windows.Forms.Timer { Interval = 30000 };
+            _maxHoldTimer = new System.Windows.Forms.Timer { Interval = MaxRecordSeconds * 1000 };
             // Ticks run on the UI thread, the same thread that calls Start and Stop.
             _maxHoldTimer.Tick += (_, _) => Stop();
 
@@ -271,7 +271,7 @@ namespace StoryTalkWin.Services
             private string _loadedPath;
 
             private WaveInEvent _waveIn;
-            private readonly List<float> _samples = new List<float>(SampleRate * 30);
+            private readonly List<float> _samples = new List<float>(SampleRate * MaxRecordSeconds);
             private readonly object _samplesLock = new object();
             private int _round;
             private double _capturedSeconds;
@@ -340,7 +340,7 @@ namespace StoryTalkWin.Services
 
                 // A null resolution counts as not installed, so Start throws before any device is
                 // opened.
-                if (!File.Exists(ResolveModel(PrefModelName) ?? "x"))
+                if (!File.Exists(ResolveModel(PrefModelName)))
                     throw new RecogStartError("NO_ENGINE_RESPONSE",
                         "语音模型未安装：请先安装「轻松口语 模型包」（或把 ggml 模型放到 " + ModelsDir + "）");
 
@@ -349,7 +349,7 @@ namespace StoryTalkWin.Services
                 var waveIn = new WaveInEvent
                 {
                     DeviceNumber = 0,
-                    WaveFormat = new WaveFormat(16000, 16, 1),
+                    WaveFormat = new WaveFormat(SampleRate, 16, 1),
                     BufferMilliseconds = 100,
                 };
                 waveIn.DataAvailable += OnDataAvailable;
@@ -455,8 +455,8 @@ namespace StoryTalkWin.Services
                 // 砍掉首尾静音。
                 var (trimmed, head, tail) = TrimSilence(pcm);
                 if (trimmed != null) pcm = trimmed;
-                LastHeadCut = head / 16000.0;
-                LastTailCut = tail / 16000.0;
+                LastHeadCut = head / (double)SampleRate;
+                LastTailCut = tail / (double)SampleRate;
 
                 // The round is captured after capture has stopped; a Cancel or Start before
                 // Transcribe runs changes _round, and the decode is then skipped.
@@ -680,8 +680,8 @@ namespace StoryTalkWin.Services
                 {
                     if (!Directory.Exists(dir)) continue;
                     // Takes the first match; if no folder has one, decoding runs without VAD.
-                    var other = Array.Find(Directory.GetFiles(dir, "ggml-silero*.bin"), _ => true);
-                    if (other != null) return other;
+                    var vadPath = Array.Find(Directory.GetFiles(dir, "ggml-silero*.bin"), _ => true);
+                    if (vadPath != null) return vadPath;
                 }
                 return null;
             }
