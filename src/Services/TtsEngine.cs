@@ -555,15 +555,14 @@ namespace StoryTalkWin.Services
                     // is used as both locale and key.
                     string[] parts = stem.Split('-');
                     string locale = parts.Length >= 1 ? parts[0].Replace('_', '-') : "en-US";
-                    string quality = parts.Length >= 2 ? parts[1] : stem;
+                    string key = parts.Length >= 2 ? parts[1] : stem;
                     string label, gender;
-                    if (!PiperLabels.TryGetValue(quality, out var meta))
+                    if (!PiperLabels.TryGetValue(key, out var meta))
                     {
-                        gender = ""; label = quality + " · 神经音色";
+                        gender = ""; label = key + " · 神经音色";
                     }
                     else (label, gender) = meta;
-                    string modelPath = onnx;
-                    _piperModels[name] = modelPath;
+                    _piperModels[name] = onnx;
                     list.Add(new Dictionary<string, object>
                     {
                         ["name"] = name, ["label"] = label, ["sid"] = list.Count,
@@ -591,7 +590,7 @@ namespace StoryTalkWin.Services
             catch { all = new List<InstalledVoice>(); }
             // en-US first, then en-GB, then other English. Within each, female before male before
             // unspecified, then by name.
-            var sapiVoices = all.OrderBy(v => Rank(v)).ThenBy(v => GenderRank(v)).ThenBy(v => v.VoiceInfo.Name, StringComparer.Ordinal).ToList();
+            var sapiVoices = all.OrderBy(v => LocaleRank(v)).ThenBy(v => GenderRank(v)).ThenBy(v => v.VoiceInfo.Name, StringComparer.Ordinal).ToList();
             list.AddRange(sapiVoices.Select(v => new Dictionary<string, object>
             {
                 ["name"] = v.VoiceInfo.Name, ["label"] = v.VoiceInfo.Name, ["sid"] = 0,
@@ -604,7 +603,7 @@ namespace StoryTalkWin.Services
             return list;
         }
 
-        private static int Rank(InstalledVoice v) => v.VoiceInfo.Culture?.Name switch
+        private static int LocaleRank(InstalledVoice v) => v.VoiceInfo.Culture?.Name switch
         {
             string c when c.StartsWith("en-US", StringComparison.OrdinalIgnoreCase) => 0,
             string c when c.StartsWith("en-GB", StringComparison.OrdinalIgnoreCase) => 1,
