@@ -363,7 +363,7 @@ public sealed class LlmClient
                 if (root.TryGetProperty("usage", out var usage))
                 {
                     if (usage.TryGetProperty("prompt_tokens", out var pt)) promptTokens = pt.GetInt32();
-                    if (usage.TryGetProperty("completion_tokens", out var ct2)) completionTokens = ct2.GetInt32();
+                    if (usage.TryGetProperty("completion_tokens", out var ct)) completionTokens = ct.GetInt32();
                     if (usage.TryGetProperty("completion_tokens_details", out var det)
                         && det.TryGetProperty("reasoning_tokens", out var rt)) reasoningTokens = rt.GetInt32();
                 }

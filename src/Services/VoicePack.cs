@@ -234,7 +234,7 @@ public sealed class VoicePack
             TryDeleteDir(StagingDir);
             Directory.CreateDirectory(StagingDir);
 
-            System.IO.Compression.ZipFile.ExtractToDirectory(zip, StagingDir);
+            ZipFile.ExtractToDirectory(zip, StagingDir);
 
             // 用 manifest.json 的 files 清单逐项按相对路径与期望字节核对。
             // 每一个 manifest 条目都必须真存在且大小一致，缺任何一个都拒装。
