@@ -18,6 +18,8 @@ public sealed class WinBridge
     private readonly SttEngine _stt;
     private readonly VoicePack _voicePack;
     private WebView2? _web;
+    // args 缺失或不是对象时，按空对象读。
+    private static readonly JsonElement NoArgs = JsonDocument.Parse("{}").RootElement;
 
     public Action? OnExit;
     public Action? OnMicRequest;
@@ -46,7 +48,7 @@ public sealed class WinBridge
         {
             using var doc = JsonDocument.Parse(webMessageAsJson ?? "");
             cmd = doc.RootElement.GetProperty("cmd").GetString() ?? "";
-            a = doc.RootElement.TryGetProperty("args", out var args) ? args.Clone() : default;
+            a = doc.RootElement.TryGetProperty("args", out var args) && args.ValueKind == JsonValueKind.Object ? args.Clone() : NoArgs;
         }
         catch { return; } // 格式不对的消息直接丢弃
 
@@ -65,7 +67,7 @@ public sealed class WinBridge
             case "stt.playLast": _stt.PlayLast(); break;
             case "stt.stopPlay": _stt.StopPlay(); break;
             case "stt.engine": _stt.SetEngine(Str(a, "id")); break;
-            case "stt.debug": _stt.SetDebug(a.ValueKind == JsonValueKind.Object && a.TryGetProperty("on", out var on) && on.ValueKind == JsonValueKind.True); break;
+            case "stt.debug": _stt.SetDebug(a.TryGetProperty("on", out var on) && on.ValueKind == JsonValueKind.True); break;
             case "llm.chatStream": _llm.ChatStream(Str(a, "reqId"), Raw(a, "messages")); break;
             case "llm.chatOnce": _llm.ChatOnce(Str(a, "reqId"), Raw(a, "messages")); break;
             case "llm.test": _llm.TestConnection(Str(a, "reqId"), Str(a, "key"), Str(a, "model")); break;
@@ -113,10 +115,10 @@ public sealed class WinBridge
     }
 
     private static string Str(JsonElement a, string name) =>
-        a.ValueKind == JsonValueKind.Object && a.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+        a.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     private static float Num(JsonElement a, string name) =>
-        a.ValueKind == JsonValueKind.Object && a.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetSingle() : 0f;
+        a.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetSingle() : 0f;
 
-    private static string Raw(JsonElement a, string name) => a.ValueKind == JsonValueKind.Object && a.TryGetProperty(name, out var v) ? v.GetRawText() : "";
+    private static string Raw(JsonElement a, string name) => a.TryGetProperty(name, out var v) ? v.GetRawText() : "";
 }
